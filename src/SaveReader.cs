@@ -71,13 +71,6 @@ namespace TheGreyDreamTrainer
 
             internal bool GetBooleanOrFalse(string name)
             {
-                // This name reads as true whatever the saves hold, so that scene always counts as
-                // done, even when no save file is found.
-                if (string.Equals(name, "sdso", StringComparison.Ordinal))
-                {
-                    return true;
-                }
-
                 bool value;
                 return TryGetBoolean(name, out value) && value;
             }
@@ -706,7 +699,7 @@ namespace TheGreyDreamTrainer
                         case 0x83: // EXT2
                             throw Error("EXT2 不受支持");
                         case 0x84: // EXT4
-                            throw Error("EXT3 不受支持");
+                            throw Error("EXT4 不受支持");
                         case 0x50: // PERSID
                             throw Error("PERSID 不受支持");
                         case 0x51: // BINPERSID
@@ -1941,8 +1934,7 @@ namespace TheGreyDreamTrainer
 
         /// <summary>
         /// Returns { galleryDone, scenesDone, galleryTotal, scenesTotal } in that order. Scenes
-        /// always total 34. With no save files and no DLC the result is { 0, 1, 59, 34 }, because
-        /// "sdso" always counts as done.
+        /// always total 34. With no save files and no DLC the result is { 0, 0, 59, 34 }.
         /// </summary>
         internal static int[] ReadCounts(string gameRoot)
         {
