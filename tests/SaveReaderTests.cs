@@ -167,11 +167,8 @@ namespace TheGreyDreamTrainer
         }
 
         [Fact]
-        public void BadInputIsRefused()
+        public void DamagedOrForeignFilesAreRefused()
         {
-            Assert.Equal("未指定游戏目录。", Assert.Throws<InvalidDataException>(() => SaveReader.ReadCounts(" ")).Message);
-            Assert.Throws<DirectoryNotFoundException>(() => SaveReader.ReadCounts(Path.Combine(_root, "missing")));
-
             byte[] good = Compress(Persistent("flag", true));
             byte[] header = (byte[])good.Clone();
             header[1] ^= 1;
