@@ -2099,7 +2099,7 @@ namespace TheGreyDreamTrainer
             {
                 throw new FileNotFoundException("持久化文件不存在。", path);
             }
-            if (info.Length <= 0 || info.Length > 64L * 1024L * 1024L)
+            if (info.Length <= 0 || info.Length > MaxCompressedBytes)
             {
                 throw new InvalidDataException("持久化文件大小不受支持。");
             }
