@@ -754,7 +754,7 @@ namespace TheGreyDreamTrainer
                 ReducedNode reduced = new ReducedNode(callable, args);
 
                 GlobalNode global = callable as GlobalNode;
-                var items = SequenceItems(args);
+                IList<Node> items = SequenceItems(args);
                 if (global != null && items != null && string.Equals(global.Module, "__builtin__", StringComparison.Ordinal) && string.Equals(global.Name, "set", StringComparison.Ordinal))
                 {
                     SetNode set = new SetNode();
@@ -887,7 +887,7 @@ namespace TheGreyDreamTrainer
 
             private void AppendMark()
             {
-                var items = CollectMark();
+                List<Node> items = CollectMark();
                 if (_stack.Count == 0 || !(_stack[_stack.Count - 1] is ListNode))
                 {
                     throw Error("APPENDS 目标不是列表");
