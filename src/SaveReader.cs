@@ -521,7 +521,6 @@ namespace TheGreyDreamTrainer
                 }
                 _position = 2;
 
-                bool stopped = false;
                 while (_position < _data.Length)
                 {
                     byte opcode = ReadByte();
@@ -534,7 +533,6 @@ namespace TheGreyDreamTrainer
                             {
                                 throw Error("STOP 前后的 pickle 栈无效");
                             }
-                            stopped = true;
                             return _stack[0];
 
                         case 0x28: // MARK
@@ -716,11 +714,7 @@ namespace TheGreyDreamTrainer
                     }
                 }
 
-                if (!stopped)
-                {
-                    throw Error("pickle 缺少 STOP");
-                }
-                throw Error("pickle 无效");
+                throw Error("pickle 缺少 STOP");
             }
 
             /// <summary>
@@ -1185,8 +1179,7 @@ namespace TheGreyDreamTrainer
                     throw Error("STRING 引号无效");
                 }
                 string inner = text.Substring(1, text.Length - 2);
-                byte[] raw = new List<byte>(Encoding.ASCII.GetBytes(inner)).ToArray();
-                return TextNode.FromBytes(DecodePythonEscapes(raw));
+                return TextNode.FromBytes(DecodePythonEscapes(Encoding.ASCII.GetBytes(inner)));
             }
 
             /// <summary>
@@ -1338,7 +1331,7 @@ namespace TheGreyDreamTrainer
                 byte[] bytes = ReadBytes(length);
                 try
                 {
-                    return TextNode.FromText(new UTF8Encoding(false, true).GetString(bytes)).Value;
+                    return new UTF8Encoding(false, true).GetString(bytes);
                 }
                 catch (DecoderFallbackException)
                 {
@@ -1710,8 +1703,7 @@ namespace TheGreyDreamTrainer
                 {
                     if (obj.State.Entries.Count == 1)
                     {
-                        Node wrapped = obj.State.Entries[0].Value;
-                        current = wrapped;
+                        current = obj.State.Entries[0].Value;
                         continue;
                     }
                     return current;
@@ -2037,8 +2029,7 @@ namespace TheGreyDreamTrainer
             string newPath = Path.Combine(directory, "persistent.new");
             string oldPath = Path.Combine(directory, "persistent");
 
-            PathProbe newProbe = ProbeFile(newPath);
-            if (newProbe == PathProbe.File)
+            if (ProbeFile(newPath) == PathProbe.File)
             {
                 selectedPath = newPath;
             }
